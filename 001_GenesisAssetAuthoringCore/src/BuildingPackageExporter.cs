@@ -158,7 +158,7 @@ public static partial class BuildingPackageExporter
                 genreSlug,
                 CompatibleProfiles(request.Draft),
                 new BuildingPackageProvenance(ProductName, "Generated building candidate exported for independent validation.", null, "CC0-1.0", true, provenancePath),
-                new BuildingPackageLifecycle(BuildingPackageLifecycleState.Created, null),
+                new BuildingPackageLifecycle(BuildingPackageLifecycleState.Draft, null),
                 new BuildingPackageMeasurements(
                     "GenesisUnit", measured.WidthX, measured.DepthY, measured.HeightZ, 0d, new BuildingPackagePoint(0d, -measured.DepthY / 2d, 10d),
                     BuildingFacingDirection.NegativeY, "Generator recipe dimensions; Validator must remeasure the saved engine geometry."),

@@ -259,10 +259,10 @@ public static partial class BuildingLibraryContractValidator
         // or an undefined value, must have no report at all.
         var requiresReport = entry.Lifecycle is
             BuildingCatalogLifecycleState.Validated or
-            BuildingCatalogLifecycleState.Published or
+            BuildingCatalogLifecycleState.Approved or
             BuildingCatalogLifecycleState.Active or
-            BuildingCatalogLifecycleState.Deactivated or
-            BuildingCatalogLifecycleState.Removed;
+            BuildingCatalogLifecycleState.Inactive or
+            BuildingCatalogLifecycleState.Archived;
         if (requiresReport && !IsHash(entry.ValidationReportSha256))
         {
             add("SNAPSHOT_VALIDATION_REPORT_REQUIRED", "Validated and later lifecycle states require a validation-report SHA-256.");

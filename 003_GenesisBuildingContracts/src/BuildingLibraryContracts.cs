@@ -9,6 +9,49 @@ public static class BuildingContractsVersion
 }
 
 /// <summary>
+/// Shared JSON settings of every contract file: camelCase names, enums as their names, indented.
+/// </summary>
+public static class BuildingContractJsonOptions
+{
+    public static JsonSerializerOptions Create() => new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+}
+
+public sealed record BuildingLibraryPolicy(
+    int SchemaVersion,
+    string PolicyKind,
+    string PolicyVersion,
+    IReadOnlyList<BuildingProfilePolicy> Profiles);
+
+public sealed record BuildingProfilePolicy(
+    string ProfileId,
+    string DisplayName,
+    int ActiveCustomBuildingLimit);
+
+public sealed record BuildingCatalogSnapshot(
+    int SchemaVersion,
+    string SnapshotKind,
+    string SnapshotId,
+    string PolicyVersion,
+    DateTimeOffset PublishedAtUtc,
+    string? PreviousSnapshotSha256,
+    IReadOnlyList<BuildingCatalogEntry> Buildings);
+
+public sealed record BuildingCatalogEntry(
+    string BuildingId,
+    string DisplayName,
+    string PackageVersion,
+    string PackageSha256,
+    BuildingCatalogOrigin Origin,
+    BuildingCatalogLifecycleState Lifecycle,
+    string? ValidationReportSha256,
+    IReadOnlyList<string> ProfileIds);
+
+/// <summary>
 /// Unspecified = 0 is the value a missing JSON field takes, so it can be told apart from a real
 /// choice.
 /// </summary>

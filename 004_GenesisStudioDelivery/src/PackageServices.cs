@@ -106,7 +106,7 @@ public static class PackageContract
     }
 }
 
-public sealed record InstalledPackage(PackageManifest Manifest, string Directory, string Error)
+public sealed record InstalledPackage(PackageManifest Manifest, string Directory, string? Error = null)
 {
     /// <summary>
     /// Re-applies the path checks each time it is read, so an invalid entry point throws here.

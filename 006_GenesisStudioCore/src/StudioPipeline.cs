@@ -11,7 +11,7 @@ public static class StudioPipeline
     /// building-package.json, and a packaged entry needs validation when its source id is not among
     /// the imported houses.
     /// </summary>
-    public static PipelineCounts Read(string frameworkRoot)
+    public static PipelineCounts Read(string? frameworkRoot)
     {
         var buildings = StudioBuildingLibrary.List(false);
         var packaged = StudioBuildingLibrary.List(true);

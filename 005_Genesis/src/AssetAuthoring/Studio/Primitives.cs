@@ -1,21 +1,6 @@
 namespace Genesis.AssetAuthoring.Studio;
 
-/// <summary>The form state the user fills in.</summary>
-public sealed record BuildingDraft(
-    int SchemaVersion,
-    string ProjectName,
-    string GenreId,
-    string BuildingType,
-    int Storeys,
-    string Roof,
-    string PaletteId)
-{
-    /// <summary>
-    /// Schema version for newly created drafts; a BuildingDraft records the version it was written
-    /// with in SchemaVersion, which may differ from this constant.
-    /// </summary>
-    public const int CurrentSchemaVersion = 1;
-}
+using Genesis.AssetAuthoring.Core;
 
 public sealed record WizardOption(
     string Label,
@@ -37,4 +22,4 @@ public sealed record StudioSettings(
 public sealed record StandaloneBuildRequest(
     string RequestId,
     DateTimeOffset RequestedAtUtc,
-    BuildingDraft Draft);
+    BuildingPackageExportDraft Draft);
