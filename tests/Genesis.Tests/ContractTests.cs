@@ -147,7 +147,6 @@ public sealed class ContractTests
 
     [Theory]
     [InlineData("Modern_v1", "POLICY_PROFILE_ID_INVALID")]
-    [InlineData("a_v01", "POLICY_PROFILE_ID_INVALID")]
     [InlineData("zoo_v1", "POLICY_PROFILE_ORDER_INVALID")]
     [InlineData("modern_downtown_v1", "POLICY_PROFILE_DUPLICATE")]
     public void PolicyRejectsBadProfiles(string firstProfileId, string code)

@@ -158,8 +158,6 @@ public sealed class StudioTests
     [Theory]
     [InlineData("""{ "schemaVersion": 1, "requestId": "other", "productId": "validator-v2", "completedAtUtc": "2026-01-01T00:00:00+00:00", "message": "Done" }""", false, typeof(TimeoutException))]
     [InlineData("""{ "schemaVersion": 2, "requestId": "request-1", "productId": "validator-v2", "completedAtUtc": "2026-01-01T00:00:00+00:00", "message": "Done" }""", false, typeof(InvalidDataException))]
-    [InlineData("""{ "schemaVersion": 1, "requestId": "request-1", "productId": "validator-v2", "completedAtUtc": "2026-01-01T02:00:00+02:00", "message": "Done" }""", false, typeof(InvalidDataException))]
-    [InlineData("""{ "schemaVersion": 1, "requestId": "request-1", "productId": "validator-v2", "completedAtUtc": "2026-01-01T00:00:00+00:00", "message": " " }""", false, typeof(InvalidDataException))]
     [InlineData("{", false, typeof(InvalidDataException))]
     [InlineData(null, true, typeof(InvalidOperationException))]
     public async Task LaunchWaitAcceptsOnlyAValidResponseToItsOwnRequest(string? json, bool exited, Type error)

@@ -82,7 +82,7 @@ public sealed class MainWindow : Window
             .ToArray();
     }
 
-    private static string Answer(ComboBox? box) => (box?.SelectedItem as WizardOption)?.Value ?? "";
+    private static string Answer(ComboBox box) => (box.SelectedItem as WizardOption)?.Value ?? "";
 
     private BuildingPackageExportDraft Draft() => new(
         BuildingPackageExportDraft.CurrentSchemaVersion, projectName.Text, Answer(genre), Answer(buildingType),
