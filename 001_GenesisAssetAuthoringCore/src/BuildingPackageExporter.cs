@@ -80,15 +80,16 @@ public static partial class BuildingPackageExporter
         // For example, "Models/Big Wall.vmdl" becomes
         // "Assets/genesis/modern/tower/models/big-wall.vmdl".
         var mappedPaths = closure.Keys.ToDictionary(path => path, path => namespaceRoot + "/" + PortableRelativePath(path), StringComparer.Ordinal);
-        // Slugging can merge distinct names, for example "Wall A.vmat" and "wall-a.vmat". A
-        // collision would let one file overwrite another's mapping, so the export stops instead.
-        if (mappedPaths.Values.Distinct(StringComparer.Ordinal).Count() != mappedPaths.Count)
+        var prefabPath = namespaceRoot + "/building.prefab";
+        // Slugging can merge distinct names, for example "Wall A.vmat" and "wall-a.vmat", and a
+        // source "building.prefab" at the assets root maps onto the generated prefab. A collision
+        // would let one file overwrite another, so the export stops instead.
+        if (mappedPaths.Values.Append(prefabPath).Distinct(StringComparer.Ordinal).Count() != mappedPaths.Count + 1)
             throw new InvalidDataException("Two source resources collapse to the same portable lowercase path.");
         // Rewriting happens only after the closure is complete, so every resolvable string already
         // has an entry in mappedPaths.
         RewriteJsonReferences(prefabRoot, assetsRoot, mappedPaths);
 
-        var prefabPath = namespaceRoot + "/building.prefab";
         var provenancePath = namespaceRoot + "/metadata/provenance.json";
         // The package is built in a hidden sibling folder with a unique suffix and renamed into
         // place only after it validates. A failed export therefore never leaves a partial folder

@@ -243,7 +243,11 @@ public sealed class CustomerSetupWindow : Window
             install.Visibility = Visibility.Collapsed;
             using var running = FindRunningStudio();
             if (running is not null) ActivateStudio(running);
-            else if (launchAfter.IsChecked == true) OpenStudio();
+            // The install itself succeeded, so a Studio that cannot be opened is reported and
+            // the window stays open without offering a retry.
+            else if (launchAfter.IsChecked == true)
+                try { OpenStudio(); }
+                catch (InvalidOperationException error) { status.Text = error.Message; return; }
             // busy is cleared before Close because the Closing handler cancels the close while
             // busy is set.
             busy = false;

@@ -72,13 +72,13 @@ public static class BuildingPackagePayloadValidator
         var declared = (package.Resources ?? Array.Empty<BuildingPackageResource>())
             .Where(resource => resource != null)
             .GroupBy(resource => resource.Path, StringComparer.Ordinal)
-            .Where(group => group.Count() == 1)
+            .Where(group => group.Key != null && group.Count() == 1)
             .ToDictionary(group => group.Key, group => group.Single(), StringComparer.Ordinal);
         // Duplicate payload paths are likewise excluded, so a path present twice counts as
         // undeclared-missing rather than compared twice.
         var actual = entries
             .GroupBy(entry => entry.Path, StringComparer.Ordinal)
-            .Where(group => group.Count() == 1)
+            .Where(group => group.Key != null && group.Count() == 1)
             .ToDictionary(group => group.Key, group => group.Single(), StringComparer.Ordinal);
 
         if (declared.Keys.Any(path => !actual.ContainsKey(path)))

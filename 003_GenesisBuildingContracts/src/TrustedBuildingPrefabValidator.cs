@@ -34,7 +34,8 @@ public static class TrustedBuildingPrefabValidator
         try
         {
             using JsonDocument document = JsonDocument.Parse(prefabJson);
-            if (!document.RootElement.TryGetProperty("RootObject", out JsonElement root) ||
+            if (document.RootElement.ValueKind != JsonValueKind.Object ||
+                !document.RootElement.TryGetProperty("RootObject", out JsonElement root) ||
                 root.ValueKind != JsonValueKind.Object)
             {
                 issues.Add(new BuildingContractValidationIssue(

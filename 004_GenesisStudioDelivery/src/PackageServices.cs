@@ -62,7 +62,7 @@ public static class PackageContract
 
     public static void ValidateId(string id)
     {
-        if (!Regex.IsMatch(id ?? "", "^[a-z][a-z0-9-]{2,63}$"))
+        if (!Regex.IsMatch(id ?? "", "^[a-z][a-z0-9-]{2,63}\\z"))
             throw new InvalidDataException("Invalid package identifier.");
     }
 

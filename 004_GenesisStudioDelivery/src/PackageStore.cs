@@ -54,6 +54,8 @@ public sealed class PackageStore
         if(existing!=null&&Version.Parse(existing.Manifest.Version)>Version.Parse(manifest.Version))throw new InvalidOperationException("Downgrades are not supported. The installed version was kept.");
         if(Directory.Exists(final)&&existing==null)throw new IOException("Unregistered package folder exists. It was not overwritten.");
         var staging=Path.Combine(Root,"staging",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(staging);
+        // A failed install deletes its staging folder, so no partial files are left under the root.
+        try{
         using(var zip=ZipFile.OpenRead(archive)){
             var inventory=manifest.Files.ToDictionary(f=>f.Path,StringComparer.OrdinalIgnoreCase);var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach(var entry in zip.Entries){
@@ -103,6 +105,7 @@ public sealed class PackageStore
             if(Directory.Exists(final)){Directory.Move(final,recovery);movedOld=true;}
             Directory.Move(staging,final);movedNew=true;AtomicWrite(Registration(manifest.Id),JsonSerializer.Serialize(manifest,PackageContract.Json));
         }catch{if(movedNew)Directory.Move(final,staging);if(movedOld)Directory.Move(recovery,final);throw;}
+        }catch{if(Directory.Exists(staging))Directory.Delete(staging,true);throw;}
         return new(manifest,final);
     }
     public string Remove(string id)

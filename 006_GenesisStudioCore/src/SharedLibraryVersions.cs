@@ -15,9 +15,9 @@ public static class SharedLibraryVersions
             {
                 var file = Path.Combine(bin, name + ".dll");
                 if (!File.Exists(file)) continue;
-                // An assembly with no version is recorded as 0.0 so it still takes part in
+                // An assembly with no version is recorded as 0.0.0.0 so it still takes part in
                 // comparison.
-                try { versions[name] = AssemblyName.GetAssemblyName(file).Version ?? new Version(0, 0); break; }
+                try { versions[name] = AssemblyName.GetAssemblyName(file).Version ?? new Version(0, 0, 0, 0); break; }
                 catch (Exception ex) when (ex is BadImageFormatException or IOException or UnauthorizedAccessException) { }
             }
         return versions;

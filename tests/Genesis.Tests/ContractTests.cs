@@ -102,6 +102,7 @@ public sealed class ContractTests
     [InlineData("""{ "RootObject": { "Components": [ { "Name": "untyped" } ] } }""", "PACKAGE_PREFAB_COMPONENT_TYPE_REQUIRED")]
     [InlineData("""{ "RootObject": { "Children": {} } }""", "PACKAGE_PREFAB_CHILDREN_INVALID")]
     [InlineData("""{ "Root": {} }""", "PACKAGE_PREFAB_ROOT_INVALID")]
+    [InlineData("[]", "PACKAGE_PREFAB_ROOT_INVALID")]
     [InlineData("{", "PACKAGE_PREFAB_JSON_INVALID")]
     public void PrefabValidatorAcceptsOnlyTrustedInspectableComponents(string prefab, string code)
     {
@@ -196,6 +197,7 @@ public sealed class ContractTests
         { "CITY_MANIFEST_ASSET_PROFILE_MISMATCH", BuildingCatalogLifecycleState.Active, city => city with { ProfileId = "modern_residential_v1" } },
         { "CITY_MANIFEST_ASSET_NOT_ACTIVE", BuildingCatalogLifecycleState.Inactive, city => city },
         { "CITY_MANIFEST_ASSET_NOT_IN_SNAPSHOT", BuildingCatalogLifecycleState.Active, city => city with { Assets = [city.Assets[0] with { BuildingId = "modern.tower" }] } },
+        { "CITY_MANIFEST_ASSET_NOT_IN_SNAPSHOT", BuildingCatalogLifecycleState.Active, city => city with { Assets = [city.Assets[0] with { BuildingId = null! }] } },
         { "CITY_MANIFEST_ASSET_IDENTITY_MISMATCH", BuildingCatalogLifecycleState.Active, city => city with { Assets = [city.Assets[0] with { DisplayName = "Tower" }] } },
         { "CITY_MANIFEST_PLACEMENT_COUNT_INVALID", BuildingCatalogLifecycleState.Active, city => city with { Assets = [city.Assets[0] with { PlacementCount = 0 }] } },
         { "CITY_MANIFEST_SNAPSHOT_ID_MISMATCH", BuildingCatalogLifecycleState.Active, city => city with { CatalogSnapshotId = Guid.Empty.ToString() } },
