@@ -75,7 +75,7 @@ public static partial class BuildingPackageExporter
             throw new InvalidDataException("The generated building does not reference a local .vmdl model.");
         if (!closure.Keys.Any(path => Path.GetExtension(path).Equals(".vmat", StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException("The generated building does not reference a local .vmat material.");
-        var namespaceRoot = "Assets/genesis/" + genreSlug + "/" + projectSlug;
+        var namespaceRoot = BuildingPackageValidator.ControlledResourceRoot + genreSlug + "/" + projectSlug;
         // Each resource is flattened into the package namespace with lowercased, slugged segments.
         // For example, "Models/Big Wall.vmdl" becomes
         // "Assets/genesis/modern/tower/models/big-wall.vmdl".
@@ -149,8 +149,8 @@ public static partial class BuildingPackageExporter
             var materialCount = Math.Max(1, packageResources.Count(resource => resource.Kind == BuildingPackageResourceKind.Material));
 
             var package = new BuildingPackage(
-                1,
-                "genesis-building-package",
+                BuildingPackageValidator.SupportedSchemaVersion,
+                BuildingPackageValidator.SupportedPackageKind,
                 name,
                 request.Draft.ProjectName.Trim(),
                 ProductVersion,
@@ -170,7 +170,7 @@ public static partial class BuildingPackageExporter
             var manifestJson = BuildingPackageJson.Serialize(package);
             // UTF-8 is written without a BOM so the bytes, and therefore the hashes, do not depend
             // on an encoding preamble.
-            File.WriteAllText(Path.Combine(temporary, "building-package.json"), manifestJson, new UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(temporary, BuildingPackageJson.ManifestFileName), manifestJson, new UTF8Encoding(false));
             // Validation runs against the temporary folder, so a contract failure is caught before
             // anything is moved into place.
             ValidateWrittenPackage(temporary, package);
@@ -206,7 +206,7 @@ public static partial class BuildingPackageExporter
                     if (string.Equals(type, PreviewOnlyPointLightType, StringComparison.Ordinal))
                         components.RemoveAt(index);
                     else if (string.Equals(type, PrivateDoorType, StringComparison.Ordinal))
-                        component["__type"] = "Genesis.Runtime.GenesisInteractiveDoor";
+                        component["__type"] = TrustedBuildingPrefabValidator.InteractiveDoorComponentType;
                     else if (type is not null && !TrustedBuildingPrefabValidator.AllowedComponentTypes.Contains(type, StringComparer.Ordinal))
                         throw new InvalidDataException($"Generated component '{type}' is not allowed in a Version 1 package.");
                 }
@@ -218,7 +218,7 @@ public static partial class BuildingPackageExporter
         root["Position"] = "0,0,0";
         root["Rotation"] = "0,0,0,1";
         root["Scale"] = "1,1,1";
-        root["NetworkMode"] = 1;
+        root["NetworkMode"] = TrustedBuildingPrefabValidator.NetworkObjectMode;
         Visit(root);
     }
 
@@ -341,7 +341,7 @@ public static partial class BuildingPackageExporter
         // The manifest is left out because it cannot list its own hash. Every other file on disk
         // must match the declared resources.
         var entries = Directory.EnumerateFiles(packageRoot, "*", SearchOption.AllDirectories)
-            .Where(path => !string.Equals(Path.GetFileName(path), "building-package.json", StringComparison.Ordinal))
+            .Where(path => !string.Equals(Path.GetFileName(path), BuildingPackageJson.ManifestFileName, StringComparison.Ordinal))
             .Select(path =>
             {
                 var bytes = File.ReadAllBytes(path);

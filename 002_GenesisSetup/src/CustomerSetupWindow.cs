@@ -155,7 +155,7 @@ public sealed class CustomerSetupWindow : Window
                 manifest = PackageStore.Inspect(archive);
                 // A bundled Studio archive must declare the id genesis-studio. Otherwise the
                 // download is rejected before anything is installed.
-                if (studioArchive is not null && PackageStore.Inspect(studioArchive).Id != "genesis-studio")
+                if (studioArchive is not null && PackageStore.Inspect(studioArchive).Id != PackageContract.StudioId)
                     throw new InvalidDataException("The included Studio installer is invalid.");
             });
             // This runs back on the UI thread after the await, so manifest is set whenever the
@@ -165,10 +165,10 @@ public sealed class CustomerSetupWindow : Window
             // Studio must be installed first only when this package is not Studio itself and no
             // healthy Studio exists. Find returning null, or an entry whose Error is set, both
             // count as missing.
-            bool requiresStudio = manifest.Id != "genesis-studio" && store.Find("genesis-studio") is not { Error: null };
+            bool requiresStudio = manifest.Id != PackageContract.StudioId && store.Find(PackageContract.StudioId) is not { Error: null };
             if (requiresStudio && studioArchive is null)
                 throw new InvalidDataException("This download is incomplete. Download the complete installer again. Nothing was installed.");
-            detail.Text = manifest.Id == "genesis-studio"
+            detail.Text = manifest.Id == PackageContract.StudioId
                 ? "Install Genesis Studio to manage your s&box tools. Studio starts empty; download and install the tools you want separately."
                 : requiresStudio
                     ? "Genesis Studio is required and will be installed first, followed by " + manifest.Name + ". Both are included in this download."
@@ -226,7 +226,7 @@ public sealed class CustomerSetupWindow : Window
                 // This is checked again here rather than reusing the value from PrepareAsync. On a
                 // retry after a Studio install that succeeded, Studio is now healthy and is
                 // skipped, so only the tool is installed again.
-                if (manifest.Id != "genesis-studio" && (store.Find("genesis-studio") is not { Error: null }))
+                if (manifest.Id != PackageContract.StudioId && (store.Find(PackageContract.StudioId) is not { Error: null }))
                 {
                     // Status updates go through Dispatcher.Invoke because this lambda runs on a
                     // pool thread and WPF controls belong to the UI thread.
@@ -235,7 +235,7 @@ public sealed class CustomerSetupWindow : Window
                 }
                 Dispatcher.Invoke(() => status.Text = "Installing " + manifest.Name + "…");
                 var installed = store.Install(archive!);
-                if (installed.Manifest.Id == "genesis-studio") shortcut = SetupWindow.CreateStudioShortcut(installed.EntryPoint);
+                if (installed.Manifest.Id == PackageContract.StudioId) shortcut = SetupWindow.CreateStudioShortcut(installed.EntryPoint);
                 return shortcut;
             });
             heading.Text = "Installation complete";
@@ -269,7 +269,7 @@ public sealed class CustomerSetupWindow : Window
     {
         try
         {
-            var studio = store.Find("genesis-studio");
+            var studio = store.Find(PackageContract.StudioId);
             if (studio is null || studio.Error is not null) throw new InvalidOperationException("Studio is unavailable. Run its installer again.");
             Process.Start(new ProcessStartInfo(studio.EntryPoint) { UseShellExecute = true });
             status.Text = "Studio was requested. Select your installed tool there.";
@@ -284,7 +284,7 @@ public sealed class CustomerSetupWindow : Window
 
     Process? FindRunningStudio()
     {
-        var studio = store.Find("genesis-studio");
+        var studio = store.Find(PackageContract.StudioId);
         if (studio is null || studio.Error is not null) return null;
         // Processes are matched by executable name and then by full path, so an unrelated program
         // with the same file name is ignored. MainModule can throw for processes this user cannot

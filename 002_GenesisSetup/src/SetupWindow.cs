@@ -46,7 +46,7 @@ internal sealed class SetupWindow : Window
         {
             try
             {
-                var studio = store.Find("genesis-studio");
+                var studio = store.Find(PackageContract.StudioId);
                 if (studio == null || studio.Error != null) throw new InvalidOperationException("Install Studio first.");
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(studio.EntryPoint) { UseShellExecute = true });
                 status.Text = "Studio opened. Click Refresh in Studio after installing tools.";
@@ -79,7 +79,7 @@ internal sealed class SetupWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         // Checked before Select so a non-Studio archive leaves the current selection untouched; if
         // Inspect throws here, the Add wrapper shows its message in the status line.
-        if (studio && PackageStore.Inspect(dialog.FileName).Id != "genesis-studio") throw new InvalidDataException("Choose the Genesis Studio package first.");
+        if (studio && PackageStore.Inspect(dialog.FileName).Id != PackageContract.StudioId) throw new InvalidDataException("Choose the Genesis Studio package first.");
         // Remember the tool package picked earlier, because Select below replaces archive with the
         // Studio package.
         var queued = archive;
@@ -112,8 +112,8 @@ internal sealed class SetupWindow : Window
             var installedPackage = store.Install(file);
             // Only the Studio package gets a Start-menu shortcut; for other packages the prefix is
             // empty.
-            string shortcut = installedPackage.Manifest.Id == "genesis-studio" ? CreateStudioShortcut(installedPackage.EntryPoint) : "";
-            return shortcut + $"Installed {installedPackage.Manifest.Name} {installedPackage.Manifest.Version}.\n{installedPackage.Directory}\nOpen Studio and click Refresh. Studio executable: {store.Find("genesis-studio")?.EntryPoint}";
+            string shortcut = installedPackage.Manifest.Id == PackageContract.StudioId ? CreateStudioShortcut(installedPackage.EntryPoint) : "";
+            return shortcut + $"Installed {installedPackage.Manifest.Name} {installedPackage.Manifest.Version}.\n{installedPackage.Directory}\nOpen Studio and click Refresh. Studio executable: {store.Find(PackageContract.StudioId)?.EntryPoint}";
         });
     }
 
@@ -179,7 +179,7 @@ internal sealed class SetupWindow : Window
         if (MessageBox.Show(this, $"Remove {package.Manifest.Name}? Its files and customer data will be retained in the recovery folder.", "Remove package", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             return Task.FromResult("Removal cancelled.");
         // Uses the entry point captured before removal to match the Studio shortcut target.
-        return Task.Run(() => { var recovered = store.Remove(package.Manifest.Id); return "Removed. Files and customer data retained at: " + recovered + (package.Manifest.Id == "genesis-studio" ? RemoveStudioShortcut(package.EntryPoint) : ""); });
+        return Task.Run(() => { var recovered = store.Remove(package.Manifest.Id); return "Removed. Files and customer data retained at: " + recovered + (package.Manifest.Id == PackageContract.StudioId ? RemoveStudioShortcut(package.EntryPoint) : ""); });
     }
 
     private void Refresh()

@@ -18,20 +18,20 @@ public sealed class PackageStore
             var id=Path.GetFileNameWithoutExtension(file);PackageManifest? manifest=null;
             try{
                 manifest=PackageContract.Read(file); if(manifest.Id!=id)throw new InvalidDataException("Registration identifier does not match its filename.");
-                var dir=DirectoryFor(id);var canonical=PackageContract.Read(Path.Combine(dir,"genesis-package.json"));
+                var dir=DirectoryFor(id);var canonical=PackageContract.Read(Path.Combine(dir,PackageContract.ManifestName));
                 // Both manifests are compared through their serialized JSON, so any field that
                 // differs marks the package invalid.
                 if(JsonSerializer.Serialize(canonical)!=JsonSerializer.Serialize(manifest))throw new InvalidDataException("Registration and installed inventory disagree.");
                 var entry=PackageContract.Resolve(dir,manifest.EntryPoint); PackageContract.NoLinks(entry); if(!File.Exists(entry))throw new FileNotFoundException("Launch target is missing. Reinstall this package.");
                 foreach(var inventoryFile in manifest.Files){var path=PackageContract.Resolve(dir,inventoryFile.Path);PackageContract.NoLinks(path);if(!File.Exists(path))throw new FileNotFoundException($"Package file is missing: {inventoryFile.Path}. Reinstall this package.");}
                 results.Add(new InstalledPackage(manifest,dir));
-            }catch(Exception e) when(e is InvalidDataException or IOException or UnauthorizedAccessException or JsonException or ArgumentException or NullReferenceException){if(manifest?.Id!=id)manifest=null;results.Add(new InstalledPackage(manifest??new(1,id,id,"Invalid package registration","0.0.0","sbox",1,"invalid.exe","desktop",[]),Path.Combine(Root,"packages",id),e.Message));}
+            }catch(Exception e) when(e is InvalidDataException or IOException or UnauthorizedAccessException or JsonException or ArgumentException or NullReferenceException){if(manifest?.Id!=id)manifest=null;results.Add(new InstalledPackage(manifest??new(PackageContract.Api,id,id,"Invalid package registration","0.0.0","sbox",PackageContract.Api,"invalid.exe","desktop",[]),Path.Combine(Root,"packages",id),e.Message));}
         }
         return results;
     }
     public static PackageManifest Inspect(string archive)
     {
-        using var zip=ZipFile.OpenRead(archive);var manifestEntries=zip.Entries.Where(e=>e.FullName=="genesis-package.json").ToArray();
+        using var zip=ZipFile.OpenRead(archive);var manifestEntries=zip.Entries.Where(e=>e.FullName==PackageContract.ManifestName).ToArray();
         if(manifestEntries.Length!=1||manifestEntries[0].Length>32L*1024*1024)throw new InvalidDataException("Package must contain one bounded manifest.");
         using var stream=manifestEntries[0].Open(); var manifest=JsonSerializer.Deserialize<PackageManifest>(stream,PackageContract.Json)??throw new InvalidDataException("Empty manifest."); PackageContract.Validate(manifest);return manifest;
     }
@@ -40,11 +40,11 @@ public sealed class PackageStore
         var manifest=Inspect(archive);
         // This check runs before the lock so a missing Studio fails fast. It is not relied on,
         // because the lock has not been taken yet.
-        if(manifest.Id!="genesis-studio"){var studio=Find("genesis-studio");if(studio==null||studio.Error!=null)throw new InvalidOperationException("Install Genesis Studio for s&box first, then retry this tool package. No tool files were installed.");}
+        if(manifest.Id!=PackageContract.StudioId){var studio=Find(PackageContract.StudioId);if(studio==null||studio.Error!=null)throw new InvalidOperationException("Install Genesis Studio for s&box first, then retry this tool package. No tool files were installed.");}
         PackageContract.NoLinks(Root);Directory.CreateDirectory(Root);using var setupLock=new FileStream(Path.Combine(Root,"setup.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
         // The Studio check is repeated under the setup lock because another setup could have
         // removed Studio between the first check and taking the lock.
-        if(manifest.Id!="genesis-studio"){var studio=Find("genesis-studio");if(studio==null||studio.Error!=null)throw new InvalidOperationException("Studio is no longer installed. Install Studio first.");}
+        if(manifest.Id!=PackageContract.StudioId){var studio=Find(PackageContract.StudioId);if(studio==null||studio.Error!=null)throw new InvalidOperationException("Studio is no longer installed. Install Studio first.");}
         // A running tool blocks the update even when its registration is invalid, because the
         // process check runs before the error check.
         var final=DirectoryFor(manifest.Id);PackageContract.NoLinks(final); var existing=Find(manifest.Id);if(existing!=null)EnsureClosed(existing);
@@ -62,7 +62,7 @@ public sealed class PackageStore
                 // Names are compared without case, so two entries that differ only in case count
                 // as duplicates. The manifest entry is skipped here because it is rewritten from
                 // the validated manifest later.
-                if(!seen.Add(entry.FullName))throw new InvalidDataException("Duplicate ZIP entry.");if(entry.FullName=="genesis-package.json")continue;
+                if(!seen.Add(entry.FullName))throw new InvalidDataException("Duplicate ZIP entry.");if(entry.FullName==PackageContract.ManifestName)continue;
                 var destination=PackageContract.Resolve(staging,entry.FullName);
                 // Bits 0xF000 of the upper 16 attribute bits hold the Unix file type, and 0xA000
                 // marks a symbolic link. Entries that are not in the inventory, or whose size
@@ -83,7 +83,7 @@ public sealed class PackageStore
             foreach(var oldFile in EnumerateSafeFiles(final))
             {
                 var relative=Path.GetRelativePath(final,oldFile).Replace('\\','/');
-                if(relative=="genesis-package.json")continue;
+                if(relative==PackageContract.ManifestName)continue;
                 // A file that is still listed in the old inventory with an unchanged hash belongs
                 // to the package and is replaced. Anything else is treated as user content and
                 // carried forward.
@@ -96,7 +96,7 @@ public sealed class PackageStore
                 Directory.CreateDirectory(Path.GetDirectoryName(replacement)!);if(!File.Exists(replacement))File.Copy(oldFile,replacement);
             }
         }
-        File.WriteAllText(Path.Combine(staging,"genesis-package.json"),JsonSerializer.Serialize(manifest,PackageContract.Json));
+        File.WriteAllText(Path.Combine(staging,PackageContract.ManifestName),JsonSerializer.Serialize(manifest,PackageContract.Json));
         Directory.CreateDirectory(Path.GetDirectoryName(final)!);Directory.CreateDirectory(Registry);
         var recovery=Path.Combine(Root,"recovery",manifest.Id+"-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(Path.GetDirectoryName(recovery)!);
         bool movedOld=false,movedNew=false;
@@ -113,7 +113,7 @@ public sealed class PackageStore
         PackageContract.ValidateId(id);PackageContract.NoLinks(Root);using var setupLock=new FileStream(Path.Combine(Root,"setup.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
         // Studio can be removed only after every other package, including invalid ones, has been
         // removed.
-        if(id=="genesis-studio"&&Discover().Any(p=>p.Manifest.Id!=id))throw new InvalidOperationException("Remove installed tools before removing Studio.");
+        if(id==PackageContract.StudioId&&Discover().Any(p=>p.Manifest.Id!=id))throw new InvalidOperationException("Remove installed tools before removing Studio.");
         var package=Find(id)??throw new InvalidOperationException("This package is not installed."); EnsureClosed(package);
         var recovery=Path.Combine(Root,"recovery",id+"-removed-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(Path.GetDirectoryName(recovery)!);
         PackageContract.NoLinks(package.Directory);
@@ -137,7 +137,7 @@ public sealed class PackageStore
         }
         // For packages other than Studio, any s&box process by either name blocks the operation,
         // wherever it was launched from.
-        if(package.Manifest.Id!="genesis-studio")foreach(var name in new[]{"sbox-dev","sbox"})foreach(var process in Process.GetProcessesByName(name))using(process)throw new InvalidOperationException("Close s&box before updating or removing tools so their editor files and customer data cannot change during installation.");
+        if(package.Manifest.Id!=PackageContract.StudioId)foreach(var name in new[]{"sbox-dev","sbox"})foreach(var process in Process.GetProcessesByName(name))using(process)throw new InvalidOperationException("Close s&box before updating or removing tools so their editor files and customer data cannot change during installation.");
     }
     public static IEnumerable<string> EnumerateSafeFiles(string directory)
     {

@@ -29,7 +29,7 @@ public sealed class GenesisProductLauncher
             {
                 FileName = path,
                 UseShellExecute = false,
-                ArgumentList = { "--select-building", Path.GetFullPath(selectBuilding) }
+                ArgumentList = { StudioToolHandoff.SelectBuildingArgument, Path.GetFullPath(selectBuilding) }
             });
         }
 
