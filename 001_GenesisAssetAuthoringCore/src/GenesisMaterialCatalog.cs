@@ -24,7 +24,7 @@ public static class GenesisMaterialCatalog
     /// and adds the Fantasy Town kit, so changing it affects every palette.
     /// </summary>
     private static readonly IReadOnlyList<AssetKitId> CurrentGeometrySources =
-        [GenesisMaterialCatalog.SourceKitIds.RetroUrbanKit, GenesisMaterialCatalog.SourceKitIds.BuildingKit];
+        [SourceKitIds.RetroUrbanKit, SourceKitIds.BuildingKit];
 
     /// <summary>Reviewed, approved and material-mapped house palettes. Keep
     /// <see cref="MaterialCatalogReadiness.SourceOnly"/> palettes out of this catalog.</summary>
@@ -32,7 +32,7 @@ public static class GenesisMaterialCatalog
     [
         new MaterialPaletteCatalogEntry
         {
-            Id = GenesisMaterialCatalog.PaletteIds.ApprovedDefault,
+            Id = PaletteIds.ApprovedDefault,
             DisplayName = "Approved default",
             Description = "The current neutral baseline palette.",
             GenreIds = ["modern"],
@@ -51,7 +51,7 @@ public static class GenesisMaterialCatalog
         },
         new MaterialPaletteCatalogEntry
         {
-            Id = GenesisMaterialCatalog.PaletteIds.WarmBeigeStucco,
+            Id = PaletteIds.WarmBeigeStucco,
             DisplayName = "Warm beige stucco",
             Description = "Warm light walls with restrained trim.",
             GenreIds = ["modern"],
@@ -71,7 +71,7 @@ public static class GenesisMaterialCatalog
         },
         new MaterialPaletteCatalogEntry
         {
-            Id = GenesisMaterialCatalog.PaletteIds.CoolUrbanGray,
+            Id = PaletteIds.CoolUrbanGray,
             DisplayName = "Cool urban gray",
             Description = "A combined cool-gray palette for modern and larger urban buildings.",
             GenreIds = ["modern"],
@@ -95,7 +95,7 @@ public static class GenesisMaterialCatalog
         },
         new MaterialPaletteCatalogEntry
         {
-            Id = GenesisMaterialCatalog.PaletteIds.DarkContemporary,
+            Id = PaletteIds.DarkContemporary,
             DisplayName = "Dark contemporary",
             Description = "Dark exterior surfaces with lighter trim.",
             GenreIds = ["modern"],
@@ -115,7 +115,7 @@ public static class GenesisMaterialCatalog
         },
         new MaterialPaletteCatalogEntry
         {
-            Id = GenesisMaterialCatalog.PaletteIds.MediterraneanCream,
+            Id = PaletteIds.MediterraneanCream,
             DisplayName = "Mediterranean cream",
             Description = "Cream walls with warm roof and trim colors.",
             GenreIds = ["modern"],
@@ -139,31 +139,31 @@ public static class GenesisMaterialCatalog
             ProvenanceNote = "Project-authored Mediterranean texture family; Kenney geometry inputs are CC0."
         },
         CityFlatPalette(
-            GenesisMaterialCatalog.PaletteIds.CityFlatOchre,
+            PaletteIds.CityFlatOchre,
             "Genesis City flat - Ochre",
             "Muted warm ochre walls with cream trim and a dark brown roof.",
             "genesis-city-flat-ochre",
             "materials/genesis-city-flat-ochre-wall.vmat"),
         CityFlatPalette(
-            GenesisMaterialCatalog.PaletteIds.CityFlatSage,
+            PaletteIds.CityFlatSage,
             "Genesis City flat - Sage",
             "Muted sage walls with cream trim and a dark brown roof.",
             "genesis-city-flat-sage",
             "materials/genesis-city-flat-sage-wall.vmat"),
         CityFlatPalette(
-            GenesisMaterialCatalog.PaletteIds.CityFlatOlive,
+            PaletteIds.CityFlatOlive,
             "Genesis City flat - Olive",
             "Muted olive walls with cream trim and a dark brown roof.",
             "genesis-city-flat-olive",
             "materials/genesis-city-flat-olive-wall.vmat"),
         CityFlatPalette(
-            GenesisMaterialCatalog.PaletteIds.CityFlatDustyBlue,
+            PaletteIds.CityFlatDustyBlue,
             "Genesis City flat - Dusty blue",
             "Muted dusty-blue walls with cream trim and a dark brown roof.",
             "genesis-city-flat-dusty-blue",
             "materials/genesis-city-flat-dusty-blue-wall.vmat"),
         CityFlatPalette(
-            GenesisMaterialCatalog.PaletteIds.CityFlatCream,
+            PaletteIds.CityFlatCream,
             "Genesis City flat - Cream",
             "Muted warm-cream walls with pale trim and a dark brown roof.",
             "genesis-city-flat-cream",
@@ -174,8 +174,8 @@ public static class GenesisMaterialCatalog
     /// are candidates only and remain SourceOnly until import/validation.</summary>
     public static IReadOnlyList<MaterialSourceKitCatalogEntry> SourceKits { get; } =
     [
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.BuildingKit,
+        SourceKit(
+            SourceKitIds.BuildingKit,
             "Building Kit",
             "Building Kit",
             ["modern"],
@@ -188,8 +188,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/stairs-closed.fbx"
             ],
             ["Models/Textures/variation-a.png"]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.ModularBuildings,
+        SourceKit(
+            SourceKitIds.ModularBuildings,
             "Modular Buildings",
             "Modular Buildings",
             ["modern"],
@@ -202,8 +202,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/roof-flat-center.fbx"
             ],
             ["Models/Textures/variation-a.png", "Models/Textures/variation-b.png"]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.RetroUrbanKit,
+        SourceKit(
+            SourceKitIds.RetroUrbanKit,
             "Retro Urban Kit",
             "Retro Urban Kit",
             ["modern"],
@@ -222,8 +222,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/Textures/roof.png",
                 "Models/FBX format/Textures/concrete.png"
             ]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.FactoryKit,
+        SourceKit(
+            SourceKitIds.FactoryKit,
             "Factory Kit",
             "Factory Kit",
             ["modern"],
@@ -240,8 +240,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/catwalk-stairs.fbx"
             ],
             ["Models/Textures/variation-a.png"]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.CastleKit,
+        SourceKit(
+            SourceKitIds.CastleKit,
             "Castle Kit",
             "Castle Kit",
             ["medieval-fantasy"],
@@ -253,8 +253,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/tower-square-roof.fbx"
             ],
             ["Models/Textures/variation-a.png", "Models/Textures/variation-b.png"]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.FantasyTownKit,
+        SourceKit(
+            SourceKitIds.FantasyTownKit,
             "Fantasy Town Kit",
             "Fantasy Town Kit",
             ["medieval-fantasy"],
@@ -267,8 +267,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/stairs-wood.fbx"
             ],
             ["Models/Textures/variation-a.png"]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.RetroFantasyKit,
+        SourceKit(
+            SourceKitIds.RetroFantasyKit,
             "Retro Fantasy Kit",
             "Retro Fantasy Kit",
             ["medieval-fantasy"],
@@ -284,8 +284,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/Textures/planks.png",
                 "Models/FBX format/Textures/roof.png"
             ]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.ModularSpaceKit,
+        SourceKit(
+            SourceKitIds.ModularSpaceKit,
             "Modular Space Kit",
             "Modular Space Kit",
             ["sci-fi"],
@@ -297,8 +297,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/gate-door-window.fbx"
             ],
             ["Models/Textures/variation-a.png", "Models/Textures/variation-b.png"]),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.SpaceKit,
+        SourceKit(
+            SourceKitIds.SpaceKit,
             "Space Kit",
             "Space Kit",
             ["sci-fi"],
@@ -310,8 +310,8 @@ public static class GenesisMaterialCatalog
                 "Models/FBX format/stairs.fbx"
             ],
             []),
-        GenesisMaterialCatalog.SourceKit(
-            GenesisMaterialCatalog.SourceKitIds.SpaceStationKit,
+        SourceKit(
+            SourceKitIds.SpaceStationKit,
             "Space Station Kit",
             "Space Station Kit",
             ["sci-fi"],
@@ -435,7 +435,7 @@ public static class GenesisMaterialCatalog
     public static IReadOnlyList<string> Validate()
     {
         var issues = new List<string>();
-        var knownGenres = new HashSet<string>(GenesisMaterialCatalog.Genres.All, StringComparer.OrdinalIgnoreCase);
+        var knownGenres = new HashSet<string>(Genres.All, StringComparer.OrdinalIgnoreCase);
         // The default source root is checked as a directory path, without an extension rule.
         ValidatePortableDirectoryPath(KenneyDefaultRelativeSourcePath, "default Kenney source-root", issues);
         // The duplicate checks run before the per-entry checks, and all issues are collected
@@ -446,8 +446,8 @@ public static class GenesisMaterialCatalog
         // themselves.
         AddDuplicateIssues(Palettes.Select(entry => entry.MaterialStyleId), "material style", issues);
         AddDuplicateIssues(SourceKits.Select(entry => entry.Id.Value), "source kit", issues);
-        AddDuplicateIssues(GenesisMaterialCatalog.Genres.Entries.Select(entry => entry.Id), "genre", issues);
-        foreach (var genre in GenesisMaterialCatalog.Genres.Entries)
+        AddDuplicateIssues(Genres.Entries.Select(entry => entry.Id), "genre", issues);
+        foreach (var genre in Genres.Entries)
         {
             RequireValue(genre.Id, "genre id", issues);
             RequireValue(genre.DisplayName, $"genre '{genre.Id}' display name", issues);
@@ -546,7 +546,7 @@ public static class GenesisMaterialCatalog
 
         // Every known genre must be covered by at least one source kit, so adding a genre without
         // a kit shows up as an issue.
-        foreach (var genre in GenesisMaterialCatalog.Genres.All)
+        foreach (var genre in Genres.All)
         {
             if (!SourceKits.Any(entry => entry.GenreIds.Contains(genre, StringComparer.OrdinalIgnoreCase)))
                 issues.Add($"genre '{genre}' has no source-kit candidate");
@@ -612,7 +612,7 @@ public static class GenesisMaterialCatalog
             DoorLeaf = "materials/genesis-city-flat-door.vmat",
             RoofEdge = "materials/genesis-city-flat-roof.vmat"
         },
-        GeometrySourceKitIds = [.. GenesisMaterialCatalog.CurrentGeometrySources, GenesisMaterialCatalog.SourceKitIds.FantasyTownKit],
+        GeometrySourceKitIds = [.. CurrentGeometrySources, SourceKitIds.FantasyTownKit],
         Origin = MaterialCatalogOrigin.ProjectAuthored,
         License = "Project-authored",
         Readiness = MaterialCatalogReadiness.Ready,
