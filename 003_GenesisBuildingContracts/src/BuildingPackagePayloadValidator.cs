@@ -3,7 +3,7 @@ namespace Genesis.BuildingContracts;
 /// <summary>Validates an exported or received package directly against its actual bytes.</summary>
 public static class BuildingPackagePayloadValidator
 {
-    /// <summary>Performs manifest, byte-inventory and embedded-prefab checks without touching Unity.</summary>
+    /// <summary>Performs manifest, byte-inventory and embedded-prefab checks without touching s&amp;box.</summary>
     public static BuildingContractValidationResult Validate(
         BuildingPackage package,
         IReadOnlyList<BuildingPackagePayloadEntry> payload)

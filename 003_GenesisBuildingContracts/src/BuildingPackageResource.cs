@@ -1,8 +1,8 @@
 namespace Genesis.BuildingContracts;
 
 /// <summary>
-/// One file the building package brings along: a model, a texture, a material,
-/// or executable <b>loader code</b>, with its hash, length and the paths it
+/// One file the building package brings along: a prefab, a model, a material,
+/// a texture or metadata, with its hash, length and the paths it
 /// depends on.
 /// </summary>
 public sealed record BuildingPackageResource(

@@ -84,7 +84,7 @@ public static partial class GeneratedCityAssetManifestValidator
 
         // If the snapshot repeats a buildingId, the first entry wins here; snapshot validation is
         // what flags the repeat.
-        Dictionary<string, BuildingCatalogEntry> activeEntries = (archivedSnapshot.Buildings ?? [])
+        Dictionary<string, BuildingCatalogEntry> snapshotEntries = (archivedSnapshot.Buildings ?? [])
             .Where(entry => entry is not null && entry.BuildingId is not null)
             .GroupBy(entry => entry.BuildingId, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
@@ -92,7 +92,7 @@ public static partial class GeneratedCityAssetManifestValidator
         {
             if (asset.PlacementCount <= 0)
                 AddIssue("CITY_MANIFEST_PLACEMENT_COUNT_INVALID", "Every selected asset must have a positive placementCount.");
-            if (asset.BuildingId is null || !activeEntries.TryGetValue(asset.BuildingId, out BuildingCatalogEntry? entry))
+            if (asset.BuildingId is null || !snapshotEntries.TryGetValue(asset.BuildingId, out BuildingCatalogEntry? entry))
             {
                 AddIssue("CITY_MANIFEST_ASSET_NOT_IN_SNAPSHOT", $"Building '{asset.BuildingId}' is absent from the archived snapshot.");
                 // Without an entry there is nothing to compare, so the remaining per-asset checks

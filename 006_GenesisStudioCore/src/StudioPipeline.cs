@@ -7,24 +7,24 @@ public static class StudioPipeline
 {
     private const long MaxMetadata = 4 * 1024 * 1024;
     /// <summary>
-    /// A building needs building when no packaged entry holds a byte-identical
-    /// building-package.json, and a packaged entry needs validation when its source id is not among
+    /// A save waits to be checked when no packaged entry holds a byte-identical
+    /// building-package.json, and a packaged entry waits to be imported when its source id is not among
     /// the imported houses.
     /// </summary>
     public static PipelineCounts Read(string? frameworkRoot)
     {
         var buildings = StudioBuildingLibrary.List(false);
         var packaged = StudioBuildingLibrary.List(true);
-        var packages = packaged
+        var packagedHashes = packaged
             .Select(entry => Hash(Path.Combine(entry.Folder, "package", "building-package.json"))).OfType<string>()
             .ToHashSet(StringComparer.Ordinal);
         // A missing or unreadable package hashes to null and becomes "", which never matches a hex
-        // hash, so such an entry always counts as needing a build.
-        var builds = buildings.Where(entry => !packages.Contains(Hash(Path.Combine(entry.Folder, "building-package.json")) ?? "")).ToArray();
+        // hash, so such an entry always counts as waiting to be checked.
+        var waitingToCheck = buildings.Where(entry => !packagedHashes.Contains(Hash(Path.Combine(entry.Folder, "building-package.json")) ?? "")).ToArray();
         var imported = ImportedSources(frameworkRoot, out var enabled);
-        // Packaged entries with no readable source id always count as needing validation.
-        var validate = packaged.Where(entry => ValidatedSource(entry.Folder) is not {} source || !imported.Contains(source)).ToArray();
-        return new PipelineCounts(buildings.Count, builds.Length, packaged.Count, validate.Length, enabled, builds.FirstOrDefault(), validate.FirstOrDefault());
+        // Packaged entries with no readable source id always count as waiting to be imported.
+        var waitingToImport = packaged.Where(entry => ValidatedSource(entry.Folder) is not {} source || !imported.Contains(source)).ToArray();
+        return new PipelineCounts(buildings.Count, waitingToCheck.Length, packaged.Count, waitingToImport.Length, enabled, waitingToCheck.FirstOrDefault(), waitingToImport.FirstOrDefault());
     }
     private static string? ValidatedSource(string folder) => ReadString(Path.Combine(folder, "package", "building-package.json"), "buildingId")
         ?? ReadString(Path.Combine(folder, "validation", "session.json"), "legacyCandidate", "candidateId");
@@ -54,12 +54,12 @@ public static class StudioPipeline
     /// Hashing the raw bytes means any byte difference, including whitespace, counts as a different
     /// package.
     /// </summary>
-    private static string? Hash(string path) { try { return File.Exists(path) ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))) : null; } catch (Exception value) when (value is IOException or UnauthorizedAccessException) { return null; } }
+    private static string? Hash(string path) { try { return File.Exists(path) ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))) : null; } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return null; } }
     /// <summary>
     /// Null covers missing, oversized, unreadable, malformed, a non-object on the path, or an
     /// absent property; a leading UTF-8 byte order mark is skipped before parsing.
     /// </summary>
-    private static JsonElement? Read(string path, params string[] names) { try { if (!File.Exists(path) || new FileInfo(path).Length > MaxMetadata) return null; var bytes = File.ReadAllBytes(path); var offset = bytes.AsSpan().StartsWith(new byte[] {0xef, 0xbb, 0xbf}) ? 3 : 0; using var document = JsonDocument.Parse(bytes.AsMemory(offset)); var value = document.RootElement; foreach (var name in names) if (value.ValueKind != JsonValueKind.Object || !value.TryGetProperty(name, out value)) return null; return value.Clone(); } catch (Exception value) when (value is IOException or UnauthorizedAccessException or JsonException) { return null; } }
+    private static JsonElement? Read(string path, params string[] names) { try { if (!File.Exists(path) || new FileInfo(path).Length > MaxMetadata) return null; var bytes = File.ReadAllBytes(path); var offset = bytes.AsSpan().StartsWith(new byte[] {0xef, 0xbb, 0xbf}) ? 3 : 0; using var document = JsonDocument.Parse(bytes.AsMemory(offset)); var value = document.RootElement; foreach (var name in names) if (value.ValueKind != JsonValueKind.Object || !value.TryGetProperty(name, out value)) return null; return value.Clone(); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { return null; } }
     /// <summary>
     /// An empty string is treated like a missing value.
     /// </summary>
