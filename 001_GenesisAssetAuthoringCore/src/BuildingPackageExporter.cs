@@ -48,7 +48,7 @@ public static partial class BuildingPackageExporter
             throw new IOException($"The candidate package already exists: '{destination}'. Choose another project name or remove it explicitly.");
 
         // The scene itself is never modified. We parse the user's just-saved scene and create a new package.
-        var sceneRoot = JsonNode.Parse(File.ReadAllText(scene, System.Text.Encoding.UTF8)) as JsonObject
+        var sceneRoot = JsonNode.Parse(File.ReadAllText(scene, Encoding.UTF8)) as JsonObject
             ?? throw new InvalidDataException("The saved s&box scene is not a JSON object.");
         var generatedRoots = (sceneRoot["GameObjects"] as JsonArray
             ?? throw new InvalidDataException("The saved s&box scene has no GameObjects array."))
@@ -107,7 +107,7 @@ public static partial class BuildingPackageExporter
                 var sourcePath = Path.Combine(assetsRoot, source.Replace('/', Path.DirectorySeparatorChar));
                 if (TextResourceExtensions.Contains(Path.GetExtension(source)))
                 {
-                    var text = File.ReadAllText(sourcePath, System.Text.Encoding.UTF8);
+                    var text = File.ReadAllText(sourcePath, Encoding.UTF8);
                     WriteText(temporary, destinationPath, RewriteTextReferences(text, assetsRoot, mappedPaths));
                 }
                 else
@@ -241,7 +241,7 @@ public static partial class BuildingPackageExporter
             var nested = new SortedSet<string>(StringComparer.Ordinal);
             if (TextResourceExtensions.Contains(Path.GetExtension(current)))
             {
-                var text = File.ReadAllText(source, System.Text.Encoding.UTF8);
+                var text = File.ReadAllText(source, Encoding.UTF8);
                 foreach (Match match in AssetReferencePattern().Matches(text))
                     if (TryResolveLocalReference(assetsRoot, match.Value, out var relative)) nested.Add(relative);
             }
@@ -346,7 +346,7 @@ public static partial class BuildingPackageExporter
             {
                 var bytes = File.ReadAllBytes(path);
                 return new BuildingPackagePayloadEntry(Path.GetRelativePath(packageRoot, path).Replace('\\', '/'), Convert.ToHexString(SHA256.HashData(bytes)), bytes.Length,
-                    Path.GetExtension(path).Equals(".prefab", StringComparison.OrdinalIgnoreCase) ? System.Text.Encoding.UTF8.GetString(bytes) : null);
+                    Path.GetExtension(path).Equals(".prefab", StringComparison.OrdinalIgnoreCase) ? Encoding.UTF8.GetString(bytes) : null);
             })
             .OrderBy(entry => entry.Path, StringComparer.Ordinal).ToArray();
         var result = BuildingPackagePayloadValidator.Validate(package, entries);

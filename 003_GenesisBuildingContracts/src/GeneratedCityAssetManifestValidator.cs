@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Genesis.BuildingContracts;
 
 public static partial class GeneratedCityAssetManifestValidator
@@ -48,11 +50,9 @@ public static partial class GeneratedCityAssetManifestValidator
             !string.Equals(manifest.PolicyVersion, archivedSnapshot.PolicyVersion, StringComparison.Ordinal))
             AddIssue("CITY_MANIFEST_POLICY_VERSION_MISMATCH", "policyVersion must match the policy and archived snapshot.");
 
-        BuildingContractValidationResult policyResult = BuildingLibraryContractValidator.ValidatePolicy(policy);
-        if (!policyResult.IsValid)
+        if (!BuildingLibraryContractValidator.ValidatePolicy(policy).IsValid)
             AddIssue("CITY_MANIFEST_POLICY_INVALID", "The resolved building-library policy is invalid.");
-        BuildingContractValidationResult snapshotResult = BuildingLibraryContractValidator.ValidateSnapshot(archivedSnapshot, policy);
-        if (!snapshotResult.IsValid)
+        if (!BuildingLibraryContractValidator.ValidateSnapshot(archivedSnapshot, policy).IsValid)
             AddIssue("CITY_MANIFEST_SNAPSHOT_INVALID", "The archived catalog snapshot is invalid.");
         // A null Profiles list counts as "profile unknown" rather than throwing.
         if (policy.Profiles?.Any(MatchesProfile) != true)
@@ -123,15 +123,15 @@ public static partial class GeneratedCityAssetManifestValidator
     private static bool IsCanonicalGuid(string? value) =>
         Guid.TryParseExact(value, "D", out Guid parsed) && string.Equals(value, parsed.ToString("D"), StringComparison.Ordinal);
     private static bool IsHash(string? value) => IsMatch(Sha256Pattern(), value);
-    private static bool IsMatch(System.Text.RegularExpressions.Regex regex, string? value) => value is not null && regex.IsMatch(value);
+    private static bool IsMatch(Regex regex, string? value) => value is not null && regex.IsMatch(value);
 
     /// <summary>
     /// Tokens of lowercase letters and digits joined by single dots or hyphens, e.g.
     /// "north.harbor-2"; leading, trailing or doubled separators fail.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("^[a-z0-9]+(?:[.-][a-z0-9]+)*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex CityIdPattern();
+    [GeneratedRegex("^[a-z0-9]+(?:[.-][a-z0-9]+)*$", RegexOptions.CultureInvariant)]
+    private static partial Regex CityIdPattern();
 
-    [System.Text.RegularExpressions.GeneratedRegex("^[A-F0-9]{64}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex Sha256Pattern();
+    [GeneratedRegex("^[A-F0-9]{64}$", RegexOptions.CultureInvariant)]
+    private static partial Regex Sha256Pattern();
 }

@@ -40,8 +40,8 @@ public static class SboxAssociationCheck
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
-            if (executable.ReadByte() != (byte)'M' ||
-                executable.ReadByte() != (byte)'Z')
+            if (executable.ReadByte() != 'M' ||
+                executable.ReadByte() != 'Z')
             {
                 return Failure("The associated s&box executable is invalid. Repair s&box in Steam.");
             }
